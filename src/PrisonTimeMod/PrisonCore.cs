@@ -46,7 +46,7 @@ public sealed class PrisonCore : MelonMod
         Log = LoggerInstance;
         try
         {
-            PrivonorCommon.FortifyApi.Init(this, "PrisonTime", "Prison Time");
+            FybCommon.FortifyApi.Init(this, "PrisonTime", "Prison Time");
             // An existing category is reused, so it is not created a second time.
             var cfg = MelonPreferences.GetCategory("PrisonTime") ?? MelonPreferences.CreateCategory("PrisonTime", "Prison Time");
             TimeMultiplier = cfg.CreateEntry("SentenceMultiplier", 1f, "Sentence length", "Multiplies every sentence (1 = normal, 0.5 = half as long, 2 = twice as long).");
@@ -78,10 +78,10 @@ public sealed class PrisonCore : MelonMod
 
             // Crew.Reset runs before any module loads, and the banner line is logged only after
             // all six handlers have run.
-            PrivonorCommon.FortifyApi.AfterLoad += () => { Crew.Reset(); Record.Load(); Bribe.Load(); Prison.Load(); Jail.Load(); Wanted.Load(); Log.Msg("Prison Time: " + Crew.Describe() + "."); };
+            FybCommon.FortifyApi.AfterLoad += () => { Crew.Reset(); Record.Load(); Bribe.Load(); Prison.Load(); Jail.Load(); Wanted.Load(); Log.Msg("Prison Time: " + Crew.Describe() + "."); };
             // Only these four modules write data; Prison and Crew save nothing here.
-            PrivonorCommon.FortifyApi.BeforeSave += () => { Record.Save(); Jail.Save(); Wanted.Save(); Bribe.Save(); };
-            PrivonorCommon.FortifyApi.Unloaded += () => { Jail.Unload(); Wanted.Unload(); Prison.Unload(); Bribe.Unload(); Crew.Reset(); };
+            FybCommon.FortifyApi.BeforeSave += () => { Record.Save(); Jail.Save(); Wanted.Save(); Bribe.Save(); };
+            FybCommon.FortifyApi.Unloaded += () => { Jail.Unload(); Wanted.Unload(); Prison.Unload(); Bribe.Unload(); Crew.Reset(); };
             _ok = true;
             Log.Msg("Prison Time loaded. Get arrested and you'll do time for it at Hyland Point State Prison.");
         }
@@ -102,8 +102,8 @@ public sealed class PrisonCore : MelonMod
     public override void OnUpdate()
     {
         // FortifyApi.Frame runs once per frame before any module updates.
-        if (!_ok || !PrivonorCommon.FortifyApi.InGame) return;
-        PrivonorCommon.FortifyApi.Frame();
+        if (!_ok || !FybCommon.FortifyApi.InGame) return;
+        FybCommon.FortifyApi.Frame();
         try
         {
             // All five updates share one try, so an exception in one of them skips the ones after
@@ -111,18 +111,18 @@ public sealed class PrisonCore : MelonMod
             Prison.Update(); Jail.Update(); Wanted.Update(); Bribe.Update(); Crew.Update();
             // Dev keys work only with DevKeys on and Left Alt held; without both, nothing below
             // runs.
-            if (!PrivonorCommon.FortifyApi.DevKeys || !PrivonorCommon.FortifyApi.KeyHeld(KeyCode.LeftAlt)) return;
+            if (!FybCommon.FortifyApi.DevKeys || !FybCommon.FortifyApi.KeyHeld(KeyCode.LeftAlt)) return;
             // The same key does two things: X breaks out while serving and otherwise starts a test
             // sentence; Q below releases while serving and otherwise ends the manhunt.
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.X)) { if (Jail.Serving) Jail.DevEscape(); else Jail.DevSentence(3, false); }
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.J)) Jail.DevSentence(24, false);
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.V)) Jail.DevSentence(1, true);
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.Q)) { if (Jail.Serving) Jail.DevRelease(); else Wanted.DevEnd(); }
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.R)) Wanted.DevReport();
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.P)) Posters.DevGoTo();
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.Z)) Jail.DevReload();
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.M)) Prison.DevGoTo();
-            if (PrivonorCommon.FortifyApi.KeyDown(KeyCode.O)) Bribe.DevForget();
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.X)) { if (Jail.Serving) Jail.DevEscape(); else Jail.DevSentence(3, false); }
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.J)) Jail.DevSentence(24, false);
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.V)) Jail.DevSentence(1, true);
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.Q)) { if (Jail.Serving) Jail.DevRelease(); else Wanted.DevEnd(); }
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.R)) Wanted.DevReport();
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.P)) Posters.DevGoTo();
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.Z)) Jail.DevReload();
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.M)) Prison.DevGoTo();
+            if (FybCommon.FortifyApi.KeyDown(KeyCode.O)) Bribe.DevForget();
         }
         catch (Exception e)
         {
@@ -132,7 +132,7 @@ public sealed class PrisonCore : MelonMod
 
     public override void OnLateUpdate()
     {
-        if (!_ok || !PrivonorCommon.FortifyApi.InGame) return;
+        if (!_ok || !FybCommon.FortifyApi.InGame) return;
         // Errors from Crew.LateUpdate are dropped without a log.
         try { Crew.LateUpdate(); } catch { }
     }
@@ -147,9 +147,9 @@ public sealed class PrisonCore : MelonMod
     {
         // Nothing is drawn while paused; each draw call has its own try, so one failing doesn't
         // hide the others.
-        if (!_ok || !PrivonorCommon.FortifyApi.InGame || Paused()) return;
+        if (!_ok || !FybCommon.FortifyApi.InGame || Paused()) return;
         try { Wanted.Draw(); } catch { }
         try { Jail.Draw(); } catch { }
-        try { PrivonorCommon.FortifyApi.Hint(Jail.Hint); } catch { }
+        try { FybCommon.FortifyApi.Hint(Jail.Hint); } catch { }
     }
 }

@@ -72,7 +72,7 @@ internal static class Record
     {
         PendingMurders = TotalMurders = Convictions = HoursServed = Executions = Escapes = 0;
         AttackedAt.Clear();
-        string s = PrivonorCommon.FortifyApi.GetData(Key);
+        string s = FybCommon.FortifyApi.GetData(Key);
         if (!string.IsNullOrEmpty(s))
         {
             var p = s.Split(',');
@@ -87,6 +87,6 @@ internal static class Record
     /// Field order must match the indices Get reads in Load.
     /// </summary>
     public static void Save()
-        => PrivonorCommon.FortifyApi.SetData(Key, string.Join(",",
+        => FybCommon.FortifyApi.SetData(Key, string.Join(",",
             PendingMurders, TotalMurders, Convictions, HoursServed, Executions, Escapes));
 }
