@@ -56,6 +56,7 @@ namespace Il2CppScheduleOne.PlayerScripts
         public EPursuitLevel CurrentPursuitLevel;
         public readonly Il2CppSystem.Collections.Generic.Dictionary<Crime, int> Crimes = new();
         public void AddCrime(Crime c, int n = 1) => Crimes[c] = n;
+        public void ClearCrimes() => Crimes.Clear();
         public void SetPursuitLevel(EPursuitLevel l) => CurrentPursuitLevel = l;
     }
 

@@ -99,6 +99,9 @@ namespace Il2CppTMPro
         public FontStyles fontStyle;
         public bool enableWordWrapping;
         public UnityEngine.Vector4 margin;
+        public bool enableAutoSizing;
+        public float fontSizeMin, fontSizeMax;
+        public UnityEngine.RectTransform rectTransform => gameObject.GetComponent<UnityEngine.RectTransform>() ?? gameObject.AddComponent<UnityEngine.RectTransform>();
     }
 }
 

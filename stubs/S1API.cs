@@ -20,6 +20,7 @@ namespace S1API.Entities
         public NPCSchedule Schedule { get; } = new();
         public virtual bool IsPhysical => false;
         public bool IsConscious => Native.IsConscious;
+        public string ID => Native.ID;
         public void Revive() => Native.Health.Revive();
         private Il2CppScheduleOne.NPCs.NPC Native => gameObject.GetComponent<Il2CppScheduleOne.NPCs.NPC>();
 

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes;
 
 namespace UnityEngine
@@ -32,6 +33,7 @@ namespace UnityEngine
         public float magnitude => MathF.Sqrt(x * x + y * y + z * z);
         public float sqrMagnitude => x * x + y * y + z * z;
         public Vector3 normalized { get { float m = magnitude; return m > 1e-5f ? this / m : zero; } }
+        public void Normalize() => this = normalized;
         public static Vector3 zero => default;
         public static Vector3 one => new(1f, 1f, 1f);
         public static Vector3 up => new(0f, 1f, 0f);
@@ -202,6 +204,7 @@ namespace UnityEngine
             frameCount++;
             unscaledDeltaTime = seconds; unscaledTime += seconds;
             deltaTime = seconds * timeScale; time += deltaTime;
+            foreach (var d in Object.Doomed.Where(d => d.Value <= time).ToList()) { Object.Doomed.Remove(d.Key); Object.Destroy(d.Key); }
         }
     }
 
@@ -264,6 +267,9 @@ namespace UnityEngine
             }
             else if (o is Component c) c.gameObject.Components.Remove(c);
         }
+        internal static readonly Dictionary<Object, float> Doomed = new();
+        public static void Destroy(Object o, float t) { if (o is not null) Doomed[o] = Time.time + t; }
+        public int GetInstanceID() => RuntimeHelpers.GetHashCode(this);
         public static void DontDestroyOnLoad(Object o) { }
         public static T FindObjectOfType<T>() where T : Object => FindObjectsOfType<T>().FirstOrDefault();
         public static T[] FindObjectsOfType<T>() where T : Object =>
@@ -326,6 +332,8 @@ namespace UnityEngine
     public class Behaviour : Component { public bool enabled = true; public bool isActiveAndEnabled => enabled && gameObject.activeInHierarchy; }
     public class MonoBehaviour : Behaviour { }
 
+    public class RectTransform : Component { public Vector2 sizeDelta; }
+
     public class Transform : Component
     {
         internal readonly List<Transform> Children = new();
@@ -383,7 +391,9 @@ namespace UnityEngine
         public Vector3[] normals = Array.Empty<Vector3>();
         public Vector2[] uv = Array.Empty<Vector2>();
         public int[] triangles = Array.Empty<int>();
+        public int subMeshCount = 1;
         public Bounds bounds;
+        public void SetTriangles(int[] t, int sub) => triangles = triangles.Concat(t).ToArray();
         public void RecalculateNormals() { }
         public void RecalculateBounds()
         {
@@ -408,14 +418,19 @@ namespace UnityEngine
         public int width, height;
         public TextureWrapMode wrapMode;
         public FilterMode filterMode;
+        public int anisoLevel;
     }
 
     public class Texture2D : Texture
     {
         public Color[] Pixels;
         public Texture2D(int w, int h) { width = w; height = h; Pixels = new Color[w * h]; }
-        public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { }
-        public Texture2D(int w, int h, TextureFormat f, bool mips, bool linear) : this(w, h) { }
+        public int mipmapCount { get; private set; } = 1;
+        public byte[] Raw;
+        public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { if (mips) mipmapCount = 1 + (int)Math.Log2(Math.Max(w, h)); }
+        public Texture2D(int w, int h, TextureFormat f, bool mips, bool linear) : this(w, h, f, mips) { }
+        public void LoadRawTextureData(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> d) => Raw = d;
+        internal void Resize(int w, int h) { width = w; height = h; Pixels = new Color[w * h]; if (mipmapCount > 1) mipmapCount = 1 + (int)Math.Log2(Math.Max(w, h)); }
         public void SetPixel(int x, int y, Color c) => Pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => Pixels[y * width + x];
         public void SetPixels(Color[] c) => Array.Copy(c, Pixels, Math.Min(c.Length, Pixels.Length));
@@ -434,6 +449,7 @@ namespace UnityEngine
         public Material(Material m) { shader = m.shader; name = m.name; foreach (var kv in m.props) props[kv.Key] = kv.Value; }
         public Color color { get => GetColor("_Color"); set { SetColor("_Color", value); SetColor("_BaseColor", value); } }
         public Texture mainTexture { get => GetTexture("_MainTex"); set { SetTexture("_MainTex", value); SetTexture("_BaseMap", value); } }
+        public Vector2 mainTextureScale { get => props.TryGetValue("_MainTex_ST", out var v) ? (Vector2)v : new Vector2(1f, 1f); set => SetTextureScale("_MainTex", value); }
         public void SetColor(string p, Color c) => props[p] = c;
         public Color GetColor(string p) => props.TryGetValue(p, out var v) && v is Color c ? c : Color.white;
         public void SetFloat(string p, float f) => props[p] = f;
@@ -465,6 +481,7 @@ namespace UnityEngine
     public class Collider : Component
     {
         public bool enabled = true, isTrigger;
+        public Rigidbody attachedRigidbody => gameObject.GetComponentInParent<Rigidbody>();
         public virtual Bounds bounds => new(transform.position, transform.lossyScale);
     }
     public class BoxCollider : Collider
@@ -503,6 +520,8 @@ namespace UnityEngine
             }
             return any;
         }
+        public static bool Raycast(Vector3 origin, Vector3 dir, out RaycastHit hit, float max, int mask, QueryTriggerInteraction q) => Raycast(origin, dir, out hit, max, mask);
+        public static bool Raycast(Vector3 origin, Vector3 dir, float max, int mask, QueryTriggerInteraction q) => Raycast(origin, dir, out _, max, mask);
         public static bool Raycast(Ray r, out RaycastHit hit, float max = float.PositiveInfinity, int mask = -1) => Raycast(r.origin, r.direction, out hit, max, mask);
         private static bool Slab(float o, float d, float lo, float hi, ref float t0, ref float t1)
         {
@@ -593,7 +612,24 @@ namespace UnityEngine
     public static class RenderSettings { public static Color ambientLight = Color.white; public static bool fog; }
     public static class Application { public static bool isPlaying = true; public static string persistentDataPath = "."; }
     public static class Debug { public static void Log(object o) => Console.WriteLine(o); }
+    public enum QueryTriggerInteraction { UseGlobal, Ignore, Collide }
     public static class Physics2D { }
+
+    /// <summary>Reads a PNG's or JPEG's size from its header and sizes the texture; no pixels are decoded.</summary>
+    public static class ImageConversion
+    {
+        public static bool LoadImage(Texture2D t, Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> data, bool noLonger)
+        {
+            byte[] b = data;
+            if (b == null || b.Length < 24) return false;
+            if (b[0] == 0x89 && b[1] == (byte)'P') { t.Resize(Big(b, 16, 4), Big(b, 20, 4)); return true; }
+            if (b[0] != 0xFF || b[1] != 0xD8) return false;
+            for (int i = 2; i + 9 < b.Length && b[i] == 0xFF; i += 2 + Big(b, i + 2, 2))
+                if (b[i + 1] == 0xC0 || b[i + 1] == 0xC2) { t.Resize(Big(b, i + 7, 2), Big(b, i + 5, 2)); return true; }
+            return false;
+        }
+        private static int Big(byte[] b, int at, int n) { int v = 0; for (int i = 0; i < n; i++) v = v << 8 | b[at + i]; return v; }
+    }
     public static class LayerMask { public static int GetMask(params string[] n) => -1; public static int NameToLayer(string n) => 0; }
 }
 

@@ -75,6 +75,7 @@ internal static class Cell
         Material sheet = FybCommon.FortifyApi.Mat("pt_sheet", new Color(0.85f, 0.84f, 0.8f), 0f, 0.05f);
         Material china = FybCommon.FortifyApi.Mat("pt_china", new Color(0.86f, 0.87f, 0.86f), 0.3f, 0.6f);
         Material hole = FybCommon.FortifyApi.Mat("pt_mark", new Color(0.12f, 0.12f, 0.13f), 0f, 0.05f);
+        foreach (var m in new[] { concrete, floor, paint, steel, dark }) PtTex.Dress(m, m.name, cube: true);
 
         Material lamp = FybCommon.FortifyApi.Emissive("pt_lamp", new Color(1f, 0.97f, 0.88f),
             new Color(2.6f, 2.5f, 2.2f), 0.4f);

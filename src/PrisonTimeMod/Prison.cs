@@ -52,6 +52,7 @@ internal static class Prison
     private static Light _escapeLight;
     private static MapPOI _poi;
     public static bool Built => _root != null;
+    public static Transform RootT => _root != null ? _root.transform : null;
     public static bool Near { get; private set; }
 
     /// <summary>Night out here, from the game's clock.</summary>
@@ -103,6 +104,7 @@ internal static class Prison
                 // from Origin.
                 go.transform.localPosition = Vector3.zero;
                 go.transform.localRotation = Quaternion.identity;
+                foreach (var r in go.GetComponentsInChildren<Renderer>(true)) foreach (var m in r.sharedMaterials) PtTex.Dress(m, m.name);
                 if (_cols != null && _cols.TryGetValue(name, out var boxes))
                 {
                     foreach (var b in boxes)

@@ -17,6 +17,8 @@ internal sealed class Sentence
     /// <summary>With enough murders on a character's record, the arrest ends in the death penalty.</summary>
     public bool Death;
     public float PriorsBoost;
+    /// <summary>The hours before Scale squeezed them.</summary>
+    public int Raw;
 
     /// <summary>Pairs of game crime id → (name, hours). Keys are the game's crime type names.</summary>
     private static readonly Dictionary<string, (string, int)> Book = new(StringComparer.OrdinalIgnoreCase)
@@ -122,6 +124,9 @@ internal sealed class Sentence
         // Once a charge is added, the sentence is at least 1 hour.
         Hours = Mathf.Clamp(Hours + hours, 1, maxHours);
     }
+
+    /// <summary>Every sentence is served in 1 to 10 in-game hours: longer ones are cut to 10.</summary>
+    public static int Scale(int hours) => Math.Clamp(hours, 1, 10);
 
     private static string SafeName(Il2CppScheduleOne.Law.Crime c)
     {
