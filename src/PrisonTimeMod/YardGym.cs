@@ -275,9 +275,12 @@ namespace PrisonTimeMod
                     | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic;
                 // StatOf turns the mode into a spec. Begin then starts the lift on that Placed
                 // record without Tick's reach and facing checks.
-                var spec = wo.GetMethod("StatOf", P).Invoke(null, new object[] { Layout[i].mode });
+                // A skipped machine leaves no entry in _set, so the mode comes from the machine's
+                // own name ("pt_" + mode), not from Layout[i].
+                string mode = _set[i].go.name.Substring("pt_".Length);
+                var spec = wo.GetMethod("StatOf", P).Invoke(null, new object[] { mode });
                 wo.GetMethod("Begin", P).Invoke(null, new object[] { _set[i].placed, spec });
-                return "started " + Layout[i].mode + ", working " + Working;
+                return "started " + mode + ", working " + Working;
             }
             catch (System.Exception e) { return "failed: " + (e.InnerException ?? e).Message; }
         }
