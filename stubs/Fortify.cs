@@ -36,7 +36,7 @@ namespace FybCommon
 
         public static void Init(MelonMod mod, string id, string title) => _mod = mod;
 
-        /// <summary>The game loads a save: its data comes back, AfterLoad runs, the mod's NPCs come.</summary>
+        /// <summary>The game loads a save: its data comes back, the mod's NPCs come, AfterLoad runs.</summary>
         public static void Load(string save)
         {
             if (InGame) Quit();
@@ -46,8 +46,8 @@ namespace FybCommon
                 kept = JsonSerializer.Deserialize<Dictionary<string, string>>(File.ReadAllText(file));
             _data = new Dictionary<string, string>(kept ?? new());
             InGame = true;
-            AfterLoad?.Invoke();
             if (_mod != null) S1API.Entities.NPC.Spawn(_mod.GetType().Assembly);
+            AfterLoad?.Invoke();
         }
 
         /// <summary>The game saves: BeforeSave writes the mod's data, which is then kept for the save.</summary>
