@@ -252,4 +252,13 @@ public class Jobs
         Assert.True(Logged("sentenced to 10 hours"));
         Assert.True(Jail.Serving);
     }
+
+    [Fact]
+    public void Footsteps_in_the_corridor_play_a_clip_made_in_code()
+    {
+        Fresh();
+        AudioSource.Played.Clear();
+        Arrest("Theft");
+        Assert.Contains("PT_Step", AudioSource.Played);
+    }
 }
