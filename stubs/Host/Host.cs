@@ -126,7 +126,7 @@ public sealed class Host
         return n;
     }
 
-    /// <summary>Where the player is, money and time, and what the mod drew, hinted and notified since the last print.</summary>
+    /// <summary>Where the player is, money and time, and what the mod drew, hinted, notified and played since the last print.</summary>
     public string Print()
     {
         var s = new System.Text.StringBuilder();
@@ -134,8 +134,9 @@ public sealed class Host
         foreach (var n in FortifyApi.Notified.Skip(_notified)) s.AppendLine("notified: " + n);
         foreach (var h in FortifyApi.Hinted.Skip(_hinted)) s.AppendLine("hint: " + h);
         foreach (var d in GUI.Drawn.Distinct()) s.AppendLine("drawn: " + d.Replace('\n', ' '));
+        if (AudioSource.Played.Count > 0) s.AppendLine("heard: " + string.Join(", ", AudioSource.Played.Distinct()));
         _notified = FortifyApi.Notified.Count; _hinted = FortifyApi.Hinted.Count;
-        GUI.Drawn.Clear();
+        GUI.Drawn.Clear(); AudioSource.Played.Clear();
         return s.ToString().TrimEnd();
     }
 }
