@@ -425,12 +425,13 @@ namespace UnityEngine
     {
         public Color[] Pixels;
         public Texture2D(int w, int h) { width = w; height = h; Pixels = new Color[w * h]; }
-        public int mipmapCount { get; private set; } = 1;
+        private readonly bool _mips;
+        public int mipmapCount => _mips ? 1 + (int)Math.Log2(Math.Max(width, height)) : 1;
         public byte[] Raw;
-        public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { if (mips) mipmapCount = 1 + (int)Math.Log2(Math.Max(w, h)); }
+        public Texture2D(int w, int h, TextureFormat f, bool mips) : this(w, h) { _mips = mips; }
         public Texture2D(int w, int h, TextureFormat f, bool mips, bool linear) : this(w, h, f, mips) { }
         public void LoadRawTextureData(Il2CppInterop.Runtime.InteropTypes.Arrays.Il2CppStructArray<byte> d) => Raw = d;
-        internal void Resize(int w, int h) { width = w; height = h; Pixels = new Color[w * h]; if (mipmapCount > 1) mipmapCount = 1 + (int)Math.Log2(Math.Max(w, h)); }
+        internal void Resize(int w, int h) { width = w; height = h; Pixels = new Color[w * h]; }
         public void SetPixel(int x, int y, Color c) => Pixels[y * width + x] = c;
         public Color GetPixel(int x, int y) => Pixels[y * width + x];
         public void SetPixels(Color[] c) => Array.Copy(c, Pixels, Math.Min(c.Length, Pixels.Length));
