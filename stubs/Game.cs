@@ -96,7 +96,7 @@ namespace Il2CppScheduleOne.ItemFramework
 
 namespace Il2CppScheduleOne.Clothing
 {
-    public enum EClothingSlot { Head, Top, Bottom, Feet, Hands, Eyes, Neck, Waist }
+    public enum EClothingSlot { Feet, Bottom, Slot2, Top, Outer, Slot5, Slot6, Eyes, Head, Slot9 }
     public enum EClothingColor { White, Black, Red, Orange, Yellow, Green, Blue, Purple, DarkGrey, LightGrey, Navy, Tan }
     public class ClothingInstance : Il2CppScheduleOne.ItemFramework.ItemInstance { public EClothingColor Color; }
 }

@@ -1,5 +1,5 @@
 // The rules the jobs rest on: pricing a sentence, squeezing it, counting murders, bail and bribe
-// prices and refusals, and the end of a manhunt.
+// prices and refusals, the disguise and the end of a manhunt.
 using Il2CppScheduleOne.Law;
 using MelonLoader;
 using PrisonTimeMod;
@@ -117,5 +117,35 @@ public class Rules
         H.Frames(3f);
         Assert.False(Wanted.Active);
         Assert.Contains(MelonLogger.Lines, l => l.Contains("The search for you has been called off."));
+    }
+
+    [Fact]
+    public void A_disguise_of_two_changes_gets_past_officers_and_a_hat_taken_off_counts()
+    {
+        Fresh();
+        H.Do("hair buzz"); H.Do("wear Head cap Red");
+        Wanted.Begin(5, H.Me);
+        H.Do("hair long"); H.Do("wear Head");
+        H.Do("goto 0 0 60");
+        H.Frames(22f);
+        Assert.Contains("An officer looks right past you. The disguise works.", GUI.Drawn);
+        Assert.False(Logged("recognized by an officer"));
+        // The old hair back, the cap still off: one change slows the officer but does not stop him.
+        H.Do("hair buzz");
+        H.Frames(4f);
+        Assert.True(Logged("recognized by an officer (disguise 1)."));
+        // The cap back on too: no change, known at once.
+        StandDown();
+        H.Do("wear Head cap Red");
+        H.Frames(2f);
+        Assert.True(Logged("recognized by an officer (disguise 0)."));
+        StandDown();
+        H.Do("wear Head");
+
+        static void StandDown()
+        {
+            H.Me.CrimeData.SetPursuitLevel(Il2CppScheduleOne.PlayerScripts.PlayerCrimeData.EPursuitLevel.None);
+            Il2CppScheduleOne.Police.PoliceOfficer.Officers[0].PursuitTarget = null;
+        }
     }
 }

@@ -3,8 +3,10 @@
 // station with an officer), creates PrisonCore as MelonLoader would, runs frames, and plays
 // commands, one a line. What the mod logs is printed as it happens; `print` shows the rest.
 using HarmonyLib;
+using Il2CppScheduleOne.Clothing;
 using Il2CppScheduleOne.DevUtilities;
 using Il2CppScheduleOne.GameTime;
+using Il2CppScheduleOne.ItemFramework;
 using Il2CppScheduleOne.Law;
 using Il2CppScheduleOne.NPCs;
 using Il2CppScheduleOne.PlayerScripts;
@@ -94,6 +96,11 @@ public sealed class Host
             case "time": Clock.SetTime((int)F(1)); break;
             case "cash": Money.Cash = F(1); break;
             case "bank": Money.Online = F(1); break;
+            case "hair": Me.CurrentAppearance.HairStyleId = a[1]; break;
+            case "wear":
+                Me.Clothing.Slots[Enum.Parse<EClothingSlot>(a[1], true)] = a.Length < 4 ? new ItemSlot()
+                    : new ItemSlot { ItemInstance = new ClothingInstance { ID = a[2], Name = a[2], Color = Enum.Parse<EClothingColor>(a[3], true) }, Quantity = 1 };
+                break;
             case "dev": FortifyApi.DevKeys = a[1] == "on"; break;
             case "pref": MelonPreferences.GetCategory("PrisonTime").GetEntry(a[1]).BoxedValue = a[2]; break;
             case "arrest":
