@@ -236,5 +236,3 @@ namespace Il2CppScheduleOne.Money
 {
     public class MoneyManager : MonoBehaviour { }
 }
-
-namespace Il2CppScheduleOne.VoiceOver { internal static class Imported { } }

@@ -86,8 +86,6 @@ namespace S1API.Entities
 }
 
 namespace S1API.Entities.Schedule { internal static class Imported { } }
-namespace S1API.Internal.Utils { internal static class Imported { } }
-namespace S1API.Zones { internal static class Imported { } }
 
 namespace S1API.Money
 {

@@ -1,13 +1,3 @@
-using Il2CppScheduleOne.DevUtilities;
-using Il2CppScheduleOne.Map;
-using Il2CppScheduleOne.VoiceOver;
-using MelonLoader;
-using S1API.Entities;
-using S1API.Entities.Schedule;
-using S1API.Internal.Utils;
-using UnityEngine;
-using EldeLio.Compat;
-
 namespace PrisonTimeMod
 {
     /// <summary>
