@@ -36,8 +36,8 @@ namespace PrisonTimeMod
             // The door gap runs x -6.85 to -5.15; this piece fills it from 2.6 up.
             Box(host, -6.85f, -5.15f, 2.6f, 5.5f, 10.95f, Front);
             // Solid sides and back.
-            Box(host, -19.95f, 19.95f, 0, 5.5f, Back, Side);
-            Box(host, -19.95f, -19.75f, 0, 5.5f, 10.95f, Side);
+            Box(host, -19.95f, 19.95f, 0, 5.5f, Back, 19.75f);
+            Box(host, -19.95f, -Side, 0, 5.5f, 10.95f, Side);
             Box(host, Side, 19.95f, 0, 5.5f, 10.95f, Side);
 
             // Cells either side of the centre one, with bars on each divider.

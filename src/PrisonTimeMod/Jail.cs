@@ -395,7 +395,7 @@ namespace PrisonTimeMod
             PrisonCore.Log?.Msg("Prison Time: " + msg);
         }
 
-        static float Money2()
+        static float TotalMoney()
         {
             // Bank plus cash, or 0 if either read fails. This gates the B key and the wording of
             // the death box.
@@ -450,7 +450,7 @@ namespace PrisonTimeMod
             UpdateFade();
             CheckNoticeClosed();
             // The death penalty can still be bought off: the $1,000,000 is explained in the judgement screen.
-            if (_executing && FortifyApi.KeyDown(KeyCode.B) && Money2() >= 1000000f) BuyOffDeath();
+            if (_executing && FortifyApi.KeyDown(KeyCode.B) && TotalMoney() >= LifeBail) BuyOffDeath();
             // Uses unscaled time, so the countdown runs whatever the time scale.
             if (_executing && Time.unscaledTime >= _executeAt) Execute();
             Player me = Player.Local;
@@ -1200,7 +1200,7 @@ namespace PrisonTimeMod
                 string orEscape = CanEscape ? " Or find a way out." : "";
                 string way;
                 // The death text depends on whether the player can afford the million right now.
-                if (death) way = Money2() >= 1000000f ? "Press B now to pay $1,000,000 and walk." : "Only $1,000,000 could change the judge's mind.";
+                if (death) way = TotalMoney() >= LifeBail ? "Press B now to pay $1,000,000 and walk." : "Only $1,000,000 could change the judge's mind.";
                 else if (!CanBail) way = "No bail." + orEscape;
                 else if (IsLife(_shown)) way = "A life sentence: $1,000,000 gets you out (press B in your cell)." + orEscape;
                 else way = "Serve your time, or press B in your cell to post bail." + orEscape;
@@ -1256,8 +1256,8 @@ namespace PrisonTimeMod
             // Hours are scaled and the raw hours kept. The first 12 hours are listed as possession
             // and the rest as trafficking, so 20 gives 12 and 8.
             Sentence s = new Sentence { Hours = Sentence.Scale(hours), Raw = hours, Death = death };
-            s.Lines.Add(("Possession (high severity)", Math.Min(hours, CaughtOutsideHours)));
-            if (hours > CaughtOutsideHours) s.Lines.Add(("Drug trafficking", hours - CaughtOutsideHours));
+            s.Lines.Add(("Possession (high severity)", Math.Min(hours, 12)));
+            if (hours > 12) s.Lines.Add(("Drug trafficking", hours - 12));
             Begin(s, me);
             _noSleep = true;
         }

@@ -193,7 +193,7 @@ namespace PrisonTimeMod
                 float s = (k % 2 == 0 ? -1f : 1f) * 0.34f, v = (k < 2 ? 1f : -1f) * 0.44f;
                 // Each probe starts 0.3 m out from the wall and casts back 0.6 m, so a flush wall
                 // is hit at 0.3 m.
-                if (!Physics.Raycast(p + n * 0.3f + side * s + Vector3.up * v, -n, out var h, W, ~0, QueryTriggerInteraction.Ignore)) return false;
+                if (!Physics.Raycast(p + n * 0.3f + side * s + Vector3.up * v, -n, out var h, 0.6f, ~0, QueryTriggerInteraction.Ignore)) return false;
                 if (Mathf.Abs(h.distance - 0.3f) > 0.04f) return false;   // not flush with the wall
                 // 0.94 allows about 20 degrees between the wall's normal at a corner and at the
                 // centre.

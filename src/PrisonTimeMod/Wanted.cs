@@ -73,7 +73,7 @@ namespace PrisonTimeMod
             int now = Now();
             // The deadline is in game minutes: 3 days is 3 * 24 * 60 = 4320 minutes. If the clock
             // can't be read, counting starts from 0.
-            _until = ( now >= 0 ? now : 0 ) + WantedDays * EscapeHours * 60;
+            _until = ( now >= 0 ? now : 0 ) + WantedDays * 24 * 60;
             // The reward rounds to a multiple of 500 and is clamped to 1000..50000. For 30 owed
             // hours: 30 * 120 / 500 = 7.2, rounded to 7, gives 3500. Zero owed gives 1000.
             _reward = Mathf.Clamp( Mathf.RoundToInt( _owed * 120f / 500f ) * 500, 1000, 50000 );
@@ -103,7 +103,7 @@ namespace PrisonTimeMod
             float mult = Mathf.Max( 0f, PrisonCore.TimeMultiplier?.Value ?? 1f );
             // The escape costs 24 hours times the multiplier, at least 1. A multiplier of 0.5
             // gives 12, and 0 gives 1.
-            s.Add( "Escaping custody", Mathf.Max( 1, Mathf.RoundToInt( 24f * mult ) ) );
+            s.Add( "Escaping custody", Mathf.Max( 1, Mathf.RoundToInt( EscapeHours * mult ) ) );
             if ( _owed > 0 )
             {
                 // The owed hours are added as saved, not scaled again.
