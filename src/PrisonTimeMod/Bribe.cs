@@ -108,9 +108,8 @@ internal static class Bribe
                 return;
             }
             bool added = false;
-            foreach (string raw in FortifyApi.TakeRequests(Request))
+            foreach (string code in FortifyApi.TakeRequests(Request))
             {
-                string code = raw;
                 // Empty and "hello" requests are skipped. Add returns false for a code already
                 // present, so a re-sent code is neither logged nor shared again.
                 if (string.IsNullOrEmpty(code) || code == "hello") continue;

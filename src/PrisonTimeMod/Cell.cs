@@ -127,12 +127,12 @@ internal static class Cell
         Box(t, new Vector3(1.48f, 0.95f, -0.7f), new Vector3(0.05f, 0.14f, 0.05f), steel, false);
 
         // the tally on the left wall: seven groups of four strokes crossed by a fifth
-        for (int w2 = 0; w2 < 7; w2++)
+        for (int group = 0; group < 7; group++)
         {
             // Groups 0-3 form the upper row at height 1.55 and groups 4-6 the lower row at 1.29.
             // Here z holds a height.
-            float s = -0.2f + (w2 % 4) * 0.22f;
-            float z = 1.55f - (w2 / 4) * 0.26f;
+            float s = -0.2f + (group % 4) * 0.22f;
+            float z = 1.55f - (group / 4) * 0.26f;
             for (int i = 0; i < 4; i++) Box(t, new Vector3(-HalfX + 0.003f, z, s + i * 0.035f - 1.2f),
                 new Vector3(0.004f, 0.16f, 0.012f), hole, false);
             Box(t, new Vector3(-HalfX + 0.004f, z, s + 0.05f - 1.2f), new Vector3(0.004f, 0.012f, 0.19f), hole, false)
@@ -141,11 +141,11 @@ internal static class Cell
 
         // the brick patch on the back wall: a dark hole, four bricks in front of it and cracks around it
         Material holeMat = FybCommon.FortifyApi.Mat("pt_hole", new Color(0.015f, 0.015f, 0.017f), 0f, 0f);
-        Material bM = FybCommon.FortifyApi.Mat("pt_brick", new Color(0.53f, 0.56f, 0.5f), 0f, 0.08f);
+        Material brick = FybCommon.FortifyApi.Mat("pt_brick", new Color(0.53f, 0.56f, 0.5f), 0f, 0.08f);
         Box(t, new Vector3(PatchX, PatchY, Back + 0.002f), new Vector3(0.62f, 0.48f, 0.004f), holeMat, false);
         for (int k = 0; k < 4; k++)
         {
-            _bricks[k] = Box(t, BrickHome(k), new Vector3(BrickW, BrickH, BrickD), bM, false).transform;
+            _bricks[k] = Box(t, BrickHome(k), new Vector3(BrickW, BrickH, BrickD), brick, false).transform;
             _down[k] = false;
         }
         foreach (var (ox, oy, len, ang) in new (float, float, float, float)[]

@@ -4,7 +4,6 @@
  * source. Each play spawns a temporary GameObject with an AudioSource at the given point, plays
  * the clip once with a slightly random pitch, and destroys the object once the clip has ended.
  */
-using System.Runtime.CompilerServices;
 using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using UnityEngine;
 
@@ -58,15 +57,13 @@ internal static class PrisonSound
         // A low thud whose pitch falls away.
         _brick = Make("PT_Brick", 0.50f, t =>
         {
-            float thud = Mathf.Exp(-t * 20f) * (Mathf.Sin(Mathf.PI * 2f * (120f - 60f * t) * t) * 0.8f + Noise() * 0.5f);
-            return thud;
+            return Mathf.Exp(-t * 20f) * (Mathf.Sin(Mathf.PI * 2f * (120f - 60f * t) * t) * 0.8f + Noise() * 0.5f);
         }, 0.4f);
         _step = Make("PT_Step", 0.16f, t =>
         {
             // sin(170πt) is an 85 Hz tone, which the exponential cuts to e^-38 of its level within
             // a second.
-            float body = Mathf.Exp(-t * 38f) * (Mathf.Sin(170f * Mathf.PI * t) * 0.7f + Noise() * 0.45f);
-            return body;
+            return Mathf.Exp(-t * 38f) * (Mathf.Sin(170f * Mathf.PI * t) * 0.7f + Noise() * 0.45f);
         }, 0.3f);
     }
 

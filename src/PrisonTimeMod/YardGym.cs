@@ -148,7 +148,7 @@ namespace PrisonTimeMod
                         mat.name = "pt_gym_mat";
                         mat.transform.SetParent(_floor.transform, false);
                         // Each mat sits 1 m along world X on one side, 0.005 up.
-                        mat.transform.SetPositionAndRotation(ground + new Vector3(s, 0.005f, 0f) + Vector3.up * 0f,
+                        mat.transform.SetPositionAndRotation(ground + new Vector3(s, 0.005f, 0f),
                                                              Quaternion.Euler(0f, 90f, 0f));
                         mat.SetActive(true);
                     }
